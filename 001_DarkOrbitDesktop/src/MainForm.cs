@@ -166,7 +166,7 @@ public sealed class MainForm : Form
 				// Only one pipe instance is allowed, and CurrentUserOnly limits clients to this
 				// user. The `using` disposes the pipe after each message so the loop can serve the
 				// next client.
-				await using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+				using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 				await pipe.WaitForConnectionAsync(pipeCancellation.Token);
 				using var reader = new StreamReader(pipe, System.Text.Encoding.UTF8, false, 4096, true);
 				var uri = await reader.ReadLineAsync(pipeCancellation.Token);
@@ -194,7 +194,7 @@ public sealed class MainForm : Form
 			// If the chosen file is missing, the user is asked to pick one; SelectProjector saves
 			// the new path and its hash.
 			if (!File.Exists(path)) { if (!SelectProjector(this)) { status.Text = "Selecione um Flash Projector para abrir o mapa."; return; } path = config.ProjectorPath; }
-			await using var file = File.OpenRead(path);
+			using var file = File.OpenRead(path);
 			var actual = Convert.ToHexString(await SHA256.HashDataAsync(file));
 			// An empty stored hash counts as a mismatch, so a projector is never started without a
 			// recorded hash.
