@@ -55,7 +55,7 @@ internal static class Program
 		}
 	}
 
-	static bool ForwardProtocol(string pipeName, string protocol)
+	internal static bool ForwardProtocol(string pipeName, string protocol)
 	{
 		try
 		{
