@@ -14,18 +14,18 @@ public sealed class CoreWebView2Environment
 {
 	internal string UserDataFolder { get; }
 	CoreWebView2Environment(string folder) => UserDataFolder = folder;
-	public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null) =>
-		Task.Run(() => new CoreWebView2Environment(Directory.CreateDirectory(userDataFolder ?? Path.Combine(AppContext.BaseDirectory, "WebView2")).FullName));
+	public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder, string userDataFolder) =>
+		Task.Run(() => new CoreWebView2Environment(Directory.CreateDirectory(userDataFolder).FullName));
 }
 
 public sealed class CoreWebView2Settings
 {
-	public bool AreDevToolsEnabled { get; set; } = true;
-	public bool AreDefaultContextMenusEnabled { get; set; } = true;
-	public bool IsStatusBarEnabled { get; set; } = true;
-	public bool IsBuiltInErrorPageEnabled { get; set; } = true;
+	public bool AreDevToolsEnabled { get; set; }
+	public bool AreDefaultContextMenusEnabled { get; set; }
+	public bool IsStatusBarEnabled { get; set; }
+	public bool IsBuiltInErrorPageEnabled { get; set; }
 	public bool IsPasswordAutosaveEnabled { get; set; }
-	public bool IsGeneralAutofillEnabled { get; set; } = true;
+	public bool IsGeneralAutofillEnabled { get; set; }
 }
 
 public sealed class CoreWebView2Profile(Func<Task> clear)
@@ -102,9 +102,9 @@ public sealed class CoreWebView2
 			using var response = await http.GetAsync(uri);
 			var page = await response.Content.ReadAsStringAsync();
 			if (id != navigation) { Complete(false, CoreWebView2WebErrorStatus.OperationCanceled); return; }
-			var origin = response.RequestMessage.RequestUri;
-			File.WriteAllLines(cookieFile, File.Exists(cookieFile) ? File.ReadAllLines(cookieFile).Where(x => !x.StartsWith(origin.GetLeftPart(UriPartial.Authority) + "\t")) : []);
-			File.AppendAllText(cookieFile, origin.GetLeftPart(UriPartial.Authority) + "\t" + cookies.GetCookieHeader(origin) + "\n");
+			var final = response.RequestMessage.RequestUri;
+			var origin = final.GetLeftPart(UriPartial.Authority);
+			File.WriteAllLines(cookieFile, (File.Exists(cookieFile) ? File.ReadAllLines(cookieFile).Where(x => !x.StartsWith(origin + "\t")) : []).Append(origin + "\t" + cookies.GetCookieHeader(final)));
 			if (response.Content.Headers.ContentDisposition?.DispositionType == "attachment")
 			{
 				// Nothing is saved; as in WebView2, the page stays and the navigation ends aborted.
@@ -112,7 +112,7 @@ public sealed class CoreWebView2
 				Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
 				return;
 			}
-			Show(origin.AbsoluteUri, page);
+			Show(final.AbsoluteUri, page);
 			Complete(response.IsSuccessStatusCode, CoreWebView2WebErrorStatus.Unknown);
 		}
 		catch (Exception) { Complete(false, id != navigation ? CoreWebView2WebErrorStatus.OperationCanceled : CoreWebView2WebErrorStatus.CannotConnect); }

@@ -15,9 +15,10 @@ public class WebView2 : Control
 	/// <summary>Null until EnsureCoreWebView2Async has completed.</summary>
 	public CoreWebView2 CoreWebView2 { get; private set; } = null!;
 
-	public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+	public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
 	{
-		environment ??= await CoreWebView2Environment.CreateAsync();
+		// Completes asynchronously, as the real control does.
+		await Task.Yield();
 		CoreWebView2 ??= new(environment.UserDataFolder, Show);
 	}
 
@@ -27,7 +28,7 @@ public class WebView2 : Control
 		links.Controls.Clear();
 		foreach (var item in items)
 		{
-			var link = new LinkLabel { Text = item.Text == "" ? item.Uri : item.Text, AutoSize = true, Font = new Font(FontFamily.GenericSansSerif, 12), Tag = item };
+			var link = new LinkLabel { Text = item.Text == "" ? item.Uri : item.Text, AutoSize = true, Font = new Font(FontFamily.GenericSansSerif, 12) };
 			link.LinkClicked += (_, _) => CoreWebView2.Click(item);
 			links.Controls.Add(link);
 		}

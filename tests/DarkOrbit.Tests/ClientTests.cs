@@ -9,8 +9,8 @@ using System.Security.Cryptography;
 
 namespace DarkOrbit.Tests;
 
-// MainForm as Program creates it, on its own UI thread, against the server stand-in and with the
-// projector stand-in; the browser is the WebView2 stand-in.
+// MainForm as Program creates it, against the server stand-in and with the projector stand-in; the
+// browser is the WebView2 stand-in.
 public sealed class ClientTests : IDisposable
 {
     readonly string server = FreeOrigin();
