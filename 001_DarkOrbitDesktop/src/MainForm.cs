@@ -207,6 +207,9 @@ public sealed class MainForm : Form
 			// This is checked again after the awaits because Stop, Logout or closing may have
 			// happened during the network check.
 			if (epoch != launchEpoch || IsDisposed || Disposing) return;
+			// The previous map has exited by now (checked on entry); its process object is released
+			// and cleared first, so a failed start leaves no disposed process behind.
+			projector?.Dispose(); projector = null;
 			projector = Process.Start(new ProcessStartInfo(path) { Arguments = target, UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(path)! }) ?? throw new InvalidOperationException();
 			// Exited fires on a pool thread. The flags are checked both before and inside
 			// BeginInvoke, because logout or close may begin in between, and navigating home then
