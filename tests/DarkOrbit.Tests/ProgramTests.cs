@@ -32,7 +32,7 @@ public class ProgramTests
     {
         var root = NewFolder();
         File.WriteAllText(Path.Combine(root, "config.json"), config);
-        var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "DarkOrbitDesktop.exe")) { UseShellExecute = false };
+        var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "DarkOrbit.Desktop.exe")) { UseShellExecute = false };
         info.EnvironmentVariables["DARKORBIT_CLIENT_DATA_ROOT"] = root;
         using var client = Process.Start(info)!;
         try
