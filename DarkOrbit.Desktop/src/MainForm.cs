@@ -127,7 +127,7 @@ public sealed class MainForm : Form
 				// Cancelled navigations are ignored because a newer navigation replaced them. The
 				// offline panel is shown through BeginInvoke and checks IsDisposed, since the form
 				// may be closing by the time it runs.
-				if (!e.IsSuccess) { if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return; Ready.TrySetException(new IOException("Initial navigation failed.")); BeginInvoke(new Action(() => { if (!IsDisposed) ShowOffline("Não conseguimos conectar ao servidor. Verifique sua conexão com a internet e use Recarregar."); })); return; }
+				if (!e.IsSuccess) { if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return; Ready.TrySetException(new IOException("Initial navigation failed.")); BeginInvoke(new Action(() => { if (!IsDisposed) ShowOffline(); })); return; }
                 // Pages off the server's origin neither complete Ready nor receive the injected
                 // script.
                 if (!policy.SameOrigin(core.Source))
